@@ -43,6 +43,8 @@ new GameObject("Stage").AddComponent<Stage>().sceneDef = Plugin.Definition;
 
 // 4. Three seconds of frames.
 StageWorld world = UnityEngine.Object.FindObjectOfType<StageWorld>();
+MeshRenderer[] renderers = world.GetComponentsInChildren<MeshRenderer>();
+Console.WriteLine($"The stage: {renderers.Length} mesh renderers, {renderers.Count(r => r.sharedMaterial)} with a material, {world.GetComponentsInChildren<Collider>().Length} colliders");
 Transform sails = world.transform.Find("Windmill | turning sails");
 Mesh awning = world.transform.Find("awning").GetComponent<MeshFilter>().sharedMesh;
 Vector3 awningMiddle = awning.vertices[12];

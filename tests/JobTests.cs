@@ -65,6 +65,8 @@ namespace WetlandRooftops.Tests
             string[][] nodes = File.ReadAllLines(Output("ground-nodes.csv")).Skip(1).Select(l => l.Split(',')).ToArray();
             Assert.Equal(world.groundPositions.Count, nodes.Length);
             Assert.Contains(nodes, n => (int.Parse(n[4]) & (int)NodeFlags.TeleporterOK) != 0);
+            // The three-metre bridge deck is too narrow for a Golem.
+            Assert.NotEqual(0, int.Parse(nodes.Single(n => n[1] == "0" && n[3] == "29")[5]) & (int)HullMask.Golem);
         }
 
         [Fact]
@@ -166,6 +168,12 @@ namespace WetlandRooftops.Tests
         {
             var camera = new GameObject("Player camera").AddComponent<Camera>();
             var layer = camera.gameObject.AddComponent<PostProcessLayer>();
+            // A camera that does not render the world, with anti-aliasing already chosen, is left as it is.
+            var overlay = new GameObject("Overlay camera").AddComponent<Camera>();
+            overlay.cullingMask = 1;
+            var overlayLayer = overlay.gameObject.AddComponent<PostProcessLayer>();
+            overlayLayer.antialiasingMode = PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing;
+            overlayLayer.subpixelMorphologicalAntialiasing.quality = SubpixelMorphologicalAntialiasing.Quality.Medium;
             try
             {
                 StageWorld world = Load();
@@ -173,13 +181,18 @@ namespace WetlandRooftops.Tests
                 Frames(1);
                 Assert.Equal((3500f, DepthTextureMode.Depth, PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing, 190f),
                     (camera.farClipPlane, camera.depthTextureMode, layer.antialiasingMode, QualitySettings.shadowDistance));
+                Assert.Equal((1000f, SubpixelMorphologicalAntialiasing.Quality.Medium), (overlay.farClipPlane, overlayLayer.subpixelMorphologicalAntialiasing.quality));
                 Leave();
                 Assert.Equal((1000f, DepthTextureMode.None, PostProcessLayer.Antialiasing.None, SubpixelMorphologicalAntialiasing.Quality.Low),
                     (camera.farClipPlane, camera.depthTextureMode, layer.antialiasingMode, layer.subpixelMorphologicalAntialiasing.quality));
                 Assert.Equal((150f, 2, ShadowResolution.Medium), (QualitySettings.shadowDistance, QualitySettings.shadowCascades, QualitySettings.shadowResolution));
                 Assert.False(awning);
             }
-            finally { UnityEngine.Object.Destroy(camera.gameObject); }
+            finally
+            {
+                UnityEngine.Object.Destroy(camera.gameObject);
+                UnityEngine.Object.Destroy(overlay.gameObject);
+            }
         }
 
         [Fact]
