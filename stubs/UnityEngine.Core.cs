@@ -195,7 +195,7 @@ namespace UnityEngine
         public void StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
     }
 
-    public enum Space { World, Self }
+    public enum Space { Self }
     public enum PrimitiveType { Capsule, Cube }
 
     public sealed class Transform : Component
@@ -262,11 +262,8 @@ namespace UnityEngine
 
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position, Vector3.up);
 
-        public void Rotate(float x, float y, float z, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = localRotation * Quaternion.Euler(x, y, z);
-            else rotation = Quaternion.Euler(x, y, z) * rotation;
-        }
+        // About the object's own axes, the only space the mod turns in.
+        public void Rotate(float x, float y, float z, Space relativeTo) => localRotation = localRotation * Quaternion.Euler(x, y, z);
     }
 
     public static class Time

@@ -12,7 +12,7 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider { public Mesh sharedMesh; }
     public sealed class CapsuleCollider : Collider { public float radius = .5f, height = 2; }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit { public Vector3 point, normal; }
 
