@@ -34,7 +34,7 @@ var camera = new GameObject("Player camera").AddComponent<Camera>();
 var layer = camera.gameObject.AddComponent<PostProcessLayer>();
 layer.volumeLayer = LayerIndex.postProcess.mask;
 layer.Init(ScriptableObject.CreateInstance<PostProcessResources>());
-Console.WriteLine($"Before the stage: far plane {camera.farClipPlane}, depth {camera.depthTextureMode}, anti-aliasing {layer.antialiasingMode}, shadow distance {QualitySettings.shadowDistance}");
+Console.WriteLine($"Before the stage: {Settings()}");
 
 // 3. A run, on the server: the stage's scene loads, then the Stage starts with its SceneDef.
 NetworkServer.active = true;
@@ -49,12 +49,12 @@ Transform sails = world.transform.Find("Windmill | turning sails");
 Mesh awning = world.transform.Find("awning").GetComponent<MeshFilter>().sharedMesh;
 Vector3 awningMiddle = awning.vertices[12];
 for (int i = 0; i < 180; i++) Engine.Frame(1 / 60f);
-Console.WriteLine($"After 3 s: sails turned to {sails.localRotation.z:F3} (quaternion z), awning middle {awningMiddle} -> {awning.vertices[12]}");
-Console.WriteLine($"In the stage: far plane {camera.farClipPlane}, depth {camera.depthTextureMode}, anti-aliasing {layer.antialiasingMode}, shadow distance {QualitySettings.shadowDistance}");
+Console.WriteLine($"After 3 s: sails turned {2 * Math.Asin(sails.localRotation.z) * Mathf.Rad2Deg:F1} degrees, awning middle {awningMiddle} -> {awning.vertices[12]}");
+Console.WriteLine($"In the stage: {Settings()}");
 Transform directors = world.transform.Find("Directors");
 Console.WriteLine(directors ? $"Directors active: {directors.gameObject.activeSelf}" : "No directors in validation mode");
 foreach (GameObject spawned in NetworkServer.spawned)
-    Console.WriteLine($"The server spawned {spawned.name}, granting {spawned.GetComponent<UnlockableGranter>().unlockableString}");
+    Console.WriteLine($"The server spawned {spawned.name}, granting {spawned.GetComponent<UnlockableGranter>().unlockableDef.cachedName}");
 
 // 5. The logbook's view of the stage; there is no logbook without graphics.
 if (SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null)
@@ -67,8 +67,10 @@ if (SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null)
 
 // 6. Leaving the stage unloads its scene.
 SceneManager.UnloadScene(scene);
-Console.WriteLine($"After leaving: far plane {camera.farClipPlane}, depth {camera.depthTextureMode}, anti-aliasing {layer.antialiasingMode}, shadow distance {QualitySettings.shadowDistance}");
+Console.WriteLine($"After leaving: {Settings()}");
 Console.WriteLine($"The plugin's folder: {Plugin.Folder}");
+
+string Settings() => $"far plane {camera.farClipPlane}, depth {camera.depthTextureMode}, anti-aliasing {layer.antialiasingMode}, shadow distance {QualitySettings.shadowDistance}";
 
 static void Run(IEnumerator step)
 {
