@@ -105,13 +105,14 @@ namespace WetlandRooftops.Tests
         [Fact]
         public void ValidationWritesItsReportAndViews()
         {
-            foreach (string old in Directory.GetFiles(Plugin.Folder, "*-*.png").Where(f => Path.GetFileName(f).StartsWith("unity-view-") || f.EndsWith("survivor-scale.png"))) File.Delete(old);
+            string[] views = Enumerable.Range(0, 33).Select(i => $"unity-view-{i}.png").Append("survivor-scale.png").ToArray();
+            foreach (string view in views) File.Delete(Output(view));
             StageWorld world = Load(testing: true);
             JObject physics = JObject.Parse(File.ReadAllText(Output("radial-physics.json")));
             Assert.True((bool)physics["ok"]);
             Assert.Equal(15, physics["rows"].Count());
             Assert.Contains($"Ground nodes: {world.groundPositions.Count}\n", File.ReadAllText(Output("runtime-validation.txt")));
-            foreach (string view in Enumerable.Range(0, 33).Select(i => $"unity-view-{i}.png").Append("survivor-scale.png"))
+            foreach (string view in views)
                 Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Output(view)).Take(4));
             // Validation alone leaves out the directors.
             Assert.Null(world.transform.Find("Directors"));
