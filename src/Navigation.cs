@@ -208,8 +208,9 @@ namespace WetlandRooftops
                     if (!Physics.CapsuleCast(bottom, top, hull.radius * 0.92f, delta.normalized, distance, World, QueryTriggerInteraction.Ignore)) mask |= 1 << h;
                 }
                 if (mask == 0) continue;
-                adj[a].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(a), nodeIndexB = new NodeGraph.NodeIndex(b), distanceScore = distance, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = Mathf.Abs(Mathf.Atan2(delta.y, new Vector2(delta.x, delta.z).magnitude) * Mathf.Rad2Deg) });
-                adj[b].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(b), nodeIndexB = new NodeGraph.NodeIndex(a), distanceScore = distance, hullMask = mask, jumpHullMask = 0, gateIndex = 0 });
+                float slope = Mathf.Abs(Mathf.Atan2(delta.y, new Vector2(delta.x, delta.z).magnitude) * Mathf.Rad2Deg);
+                adj[a].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(a), nodeIndexB = new NodeGraph.NodeIndex(b), distanceScore = distance, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = slope });
+                adj[b].Add(new NodeGraph.Link { nodeIndexA = new NodeGraph.NodeIndex(b), nodeIndexB = new NodeGraph.NodeIndex(a), distanceScore = distance, hullMask = mask, jumpHullMask = 0, gateIndex = 0, maxSlope = slope });
             }
             return adj;
         }

@@ -75,15 +75,15 @@ namespace WetlandRooftops
                 // Floating-crystal cubes were authored in stage-centre coordinates.
                 // Rebase the shared mesh to the cube centre and let its moving root
                 // carry it into the canonical position.
-                Vector3 sourceCentre=Vector3.zero;int crystalIndex=-1;
+                Vector3 sourceCentre=Vector3.zero;int crystalIndex=-1;bool drifts=false;
                 // Only a name that ends in a number below floatingCrystals.Length gets its
-                // vertices moved to the cube centre. The same centre later becomes the local
+                // vertices moved to the cube centre and a drift entry. The same centre later becomes the local
                 // position of the object, so the mesh draws where it was authored while LateUpdate
                 // bobs it around that anchor.
                 if(nm.StartsWith("Resonance | floating crystal cluster ")&&
                    int.TryParse(nm.Substring(nm.LastIndexOf(' ')+1),out crystalIndex)&&
                    layout.floatingCrystals!=null&&crystalIndex<layout.floatingCrystals.Length) {
-                    sourceCentre=V(layout.floatingCrystals[crystalIndex].p);
+                    sourceCentre=V(layout.floatingCrystals[crystalIndex].p);drifts=true;
                     // The offset is applied in place, so verts now holds centre-relative
                     // positions. The bounds recalculated below describe the rebased mesh.
                     for(int n=0;n<vc;n++)verts[n]-=sourceCentre;
@@ -95,7 +95,7 @@ namespace WetlandRooftops
                 // matches floatingStone.
                 if(floatingStone&&int.TryParse(nm.Substring(nm.LastIndexOf(' ')+1),out crystalIndex)&&
                    layout.floatingDebris!=null&&crystalIndex<layout.floatingDebris.Length) {
-                    sourceCentre=V(layout.floatingDebris[crystalIndex].p);
+                    sourceCentre=V(layout.floatingDebris[crystalIndex].p);drifts=true;
                     for(int n=0;n<vc;n++)verts[n]-=sourceCentre;
                     m.vertices=verts;
                 }
@@ -108,7 +108,7 @@ namespace WetlandRooftops
                 if((pal==10||pal==20||pal==21)&&(new Vector2(m.bounds.center.x,m.bounds.center.z).magnitude>205||m.bounds.max.y<90))r.shadowCastingMode=ShadowCastingMode.Off;
                 if(nm.StartsWith("Canopy giants |")) r.shadowCastingMode=ShadowCastingMode.Off;
                 if(pal>=53&&pal<=55){r.shadowCastingMode=ShadowCastingMode.Off;r.receiveShadows=false;r.lightProbeUsage=UnityEngine.Rendering.LightProbeUsage.Off;r.reflectionProbeUsage=UnityEngine.Rendering.ReflectionProbeUsage.Off;}
-                if(crystalIndex>=0){
+                if(drifts){
                     go.transform.localPosition=sourceCentre;
                     mineralDrifts.Add(new MineralDrift{
                         transform=go.transform,

@@ -100,6 +100,13 @@ namespace WetlandRooftops.Tests
             Assert.InRange(awningMoved, .001f, .09f);
             Assert.True(crystalMoved > .001f);
             Assert.NotNull(world.GetComponentsInChildren<ReflectionProbe>().Single().customBakedTexture);
+            // A crystal or stone with no entry in the layout keeps its mesh and does not float.
+            Leave();
+            ChangeLayout(l => { l["floatingCrystals"] = new JArray(); l.Remove("floatingDebris"); });
+            world = Load();
+            Frames(2);
+            Assert.Equal(Vector3.zero, Named<Transform>(world, "Resonance | floating crystal cluster 0").localPosition);
+            Assert.Equal(Vector3.zero, Named<Transform>(world, "Levitation | Heartwood suspended stone 0").localPosition);
         }
 
         [Fact]
