@@ -95,7 +95,7 @@ namespace WetlandRooftops
             Queue<int> todo = new Queue<int>(); todo.Enqueue(start); reached[start] = true;
             // Only links walkable by the Human hull count as reachable, since players arrive on
             // foot.
-            while (todo.Count > 0) foreach (NodeGraph.Link rawLink in adj[todo.Dequeue()]) { NodeGraph.Link link = rawLink; int next = link.nodeIndexB.nodeIndex; if (!reached[next] && (link.hullMask & (int)HullMask.Human) != 0) { reached[next] = true; todo.Enqueue(next); } }
+            while (todo.Count > 0) foreach (NodeGraph.Link link in adj[todo.Dequeue()]) { int next = link.nodeIndexB.nodeIndex; if (!reached[next] && (link.hullMask & (int)HullMask.Human) != 0) { reached[next] = true; todo.Enqueue(next); } }
             int removed = 0; foreach (bool r in reached) if (!r) removed++;
             // A few stranded edge nodes are tolerated; more than 12 means the layout is broken, so
             // stage setup stops.
@@ -140,7 +140,7 @@ namespace WetlandRooftops
                 int a = -1, b = -1; float da = 100f, db = 100f;
                 for (int i = 0; i < ps.Count; i++)
                 {
-                    if (((int)forbidden[i] & (int)HullMask.Human) != 0) continue;
+                    if ((forbidden[i] & HullMask.Human) != 0) continue;
                     float da2 = (ps[i] - V(c.a)).sqrMagnitude, db2 = (ps[i] - V(c.b)).sqrMagnitude; if (da2 < da) { a = i; da = da2; } if (db2 < db) { b = i; db = db2; }
                 }
                 // Anchors must be distinct, within 2 units of their layout points and at most 6.8
@@ -227,7 +227,7 @@ namespace WetlandRooftops
                 if (seen[start]) continue;
                 count++;
                 Queue<int> todo = new Queue<int>(); todo.Enqueue(start); seen[start] = true;
-                while (todo.Count > 0) foreach (NodeGraph.Link raw in adj[todo.Dequeue()]) { NodeGraph.Link link = raw; int next = link.nodeIndexB.nodeIndex; if (!seen[next] && (link.hullMask & (int)HullMask.Human) != 0) { seen[next] = true; todo.Enqueue(next); } }
+                while (todo.Count > 0) foreach (NodeGraph.Link link in adj[todo.Dequeue()]) { int next = link.nodeIndexB.nodeIndex; if (!seen[next] && (link.hullMask & (int)HullMask.Human) != 0) { seen[next] = true; todo.Enqueue(next); } }
             }
             return count;
         }
