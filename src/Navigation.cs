@@ -62,7 +62,7 @@ namespace WetlandRooftops
                 // Snaps to the hit surface with a small lift, so later down casts start above the
                 // floor.
                 p = hit.point + Vector3.up * 0.13f;
-                if (!Clear(p, 0)) continue;
+                if (!Clear(p, (int)HullClassification.Human)) continue;
                 bool duplicate = false;
                 // Points closer than about 0.71 units (squared 0.5) to an earlier one are merged
                 // into it, so the first in layout order wins.
