@@ -290,8 +290,8 @@ namespace WetlandRooftops
 
                 // Entries 11, 20 and 21 skip everything inside this branch. That includes the
                 // normal-strength and wetness reset, so entry 11 keeps the values set above it.
-                bool stoneWear = i is 11 or 20 or 21;
-                if (!stoneWear)
+                bool skipsWear = i is 11 or 20 or 21;
+                if (!skipsWear)
                 {
                     // This overrides every normal strength set in the earlier blocks, for example
                     // 0.8 on the timber entries becomes 0.14 and 1 on entry 10 becomes 0.28. Entry

@@ -307,8 +307,8 @@ namespace WetlandRooftops
                 // The midpoint between the lip and the edge must be open within 4 m, so the jump
                 // has a real gap. The landing must be nearly flat (normal.y > 0.95), and the arc
                 // is checked in both directions.
-                var laterProbe=(V(j.lip)+V(j.edge))*.5f+Vector3.up;
-                bool lateral=!Physics.Raycast(laterProbe,Vector3.down,4,LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
+                var lateralProbe=(V(j.lip)+V(j.edge))*.5f+Vector3.up;
+                bool lateral=!Physics.Raycast(lateralProbe,Vector3.down,4,LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
                 bool landing=Physics.Raycast(V(j.b)+Vector3.up,Vector3.down,out RaycastHit landingHit,2,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)&&landingHit.normal.y>.95f;
                 bool reachable=VerifyJumpArc(V(j.a),V(j.b))&&VerifyJumpArc(V(j.b),V(j.a));
                 ok&=lateral&&landing&&reachable;
